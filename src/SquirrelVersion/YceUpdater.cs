@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CampaignEditor.Models.Messages.SponsoredSearch;
 using NuGet;
 using Serilog;
+using ILogger = Serilog.ILogger;
 using Squirrel;
 using DorvaNor.Logging;
 using DorvaNor.Update.Information;

@@ -1,0 +1,8 @@
+namespace CampaignEditor
+{
+    public enum YceLanguage
+    {
+        Japanese,
+        English,
+    }
+}
