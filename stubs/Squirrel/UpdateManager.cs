@@ -163,9 +163,7 @@ namespace Squirrel
         public static void RestartAppWhenExited(string exeToStart = null, string arguments = null)
         {
             exeToStart = exeToStart ?? Path.GetFileName(Assembly.GetEntryAssembly().Location);
-            string rootAppDirectory;
-            using (var manager = new UpdateManager(null))
-                rootAppDirectory = manager.RootAppDirectory;
+            var rootAppDirectory = new UpdateManager(null).RootAppDirectory;
             var newest = Directory.Exists(rootAppDirectory)
                 ? Directory.GetDirectories(rootAppDirectory, "app-*")
                     .Select(folder => SemanticVersion.TryParse(Path.GetFileName(folder).Substring(4), out var version) ? new { folder, version } : null)
