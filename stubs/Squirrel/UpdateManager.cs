@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using NuGet;
 
@@ -51,17 +52,7 @@ namespace Squirrel
             {
                 AcquireLock();
                 progress?.Invoke(0);
-                List<ReleaseEntry> feed;
-                if (IsHttp)
-                {
-                    // WebClient fails with WebException, which the caller handles as a network error.
-                    using (var client = new WebClient())
-                        feed = ReleaseEntry.ParseReleaseFile(client.DownloadString(FeedUrl("RELEASES")));
-                }
-                else
-                {
-                    feed = ReleaseEntry.ParseReleaseFile(File.ReadAllText(Path.Combine(_urlOrPath, "RELEASES")));
-                }
+                var feed = ReleaseEntry.ParseReleaseFile(Encoding.UTF8.GetString(ReadFromFeed("RELEASES")));
                 progress?.Invoke(50);
                 var installedReleases = Path.Combine(PackagesDirectory, "RELEASES");
                 var installed = File.Exists(installedReleases)
@@ -86,16 +77,7 @@ namespace Squirrel
                 var list = releases.ToList();
                 for (var i = 0; i < list.Count; i++)
                 {
-                    var target = Path.Combine(PackagesDirectory, list[i].Filename);
-                    if (IsHttp)
-                    {
-                        using (var client = new WebClient())
-                            client.DownloadFile(FeedUrl(list[i].Filename), target);
-                    }
-                    else
-                    {
-                        File.Copy(Path.Combine(_urlOrPath, list[i].Filename), target, true);
-                    }
+                    File.WriteAllBytes(Path.Combine(PackagesDirectory, list[i].Filename), ReadFromFeed(list[i].Filename));
                     progress?.Invoke((i + 1) * 100 / list.Count);
                 }
             });
@@ -177,9 +159,15 @@ namespace Squirrel
             Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"{script}\"") { UseShellExecute = false });
         }
 
-        private string FeedUrl(string fileName)
+        /// <summary>
+        /// A file of the feed; over http WebClient fails with WebException, which the caller handles as a network error.
+        /// </summary>
+        private byte[] ReadFromFeed(string fileName)
         {
-            return _urlOrPath.TrimEnd('/') + "/" + fileName;
+            if (!IsHttp)
+                return File.ReadAllBytes(Path.Combine(_urlOrPath, fileName));
+            using (var client = new WebClient())
+                return client.DownloadData(_urlOrPath.TrimEnd('/') + "/" + fileName);
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace DorvaNor.Update.Tests
             using (var server = LocalServer.ServeFolder(feed))
             {
                 Configure(server.Url);
-                LocalServer.MakeFeed(feed, Directory.GetFiles(_app).ToDictionary(Path.GetFileName), "1.1.0");
+                TestFeed.Make(feed, Directory.GetFiles(_app).ToDictionary(Path.GetFileName), "1.1.0");
 
                 var output = Run("");
 

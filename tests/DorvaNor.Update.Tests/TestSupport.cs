@@ -55,10 +55,18 @@ namespace DorvaNor.Update.Tests
             return port;
         }
 
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+    }
+
+    static class TestFeed
+    {
         /// <summary>
         /// A feed folder: UpdaterExample-{version}-full.nupkg holding files under lib/net48/, and RELEASES.
         /// </summary>
-        public static void MakeFeed(string feed, IDictionary<string, string> files, params string[] versions)
+        public static void Make(string feed, IDictionary<string, string> files, params string[] versions)
         {
             Directory.CreateDirectory(feed);
             foreach (var version in versions)
@@ -75,11 +83,6 @@ namespace DorvaNor.Update.Tests
                     sha1 = string.Concat(SHA1.Create().ComputeHash(stream).Select(b => b.ToString("x2")));
                 File.AppendAllText(Path.Combine(feed, "RELEASES"), $"{sha1} {name} {new FileInfo(package).Length}\n");
             }
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
         }
     }
 

@@ -29,7 +29,7 @@ namespace DorvaNor.Update.Tests
             var exe = Path.Combine(_temp, "App.exe");
             Directory.CreateDirectory(_temp);
             File.WriteAllText(exe, "app");
-            LocalServer.MakeFeed(_feed, new Dictionary<string, string> { { "App.exe", exe } }, "1.0.0", "1.1.0");
+            TestFeed.Make(_feed, new Dictionary<string, string> { { "App.exe", exe } }, "1.0.0", "1.1.0");
             _server = LocalServer.ServeFolder(_temp);
         }
 
