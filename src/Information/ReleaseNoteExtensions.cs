@@ -7,8 +7,8 @@ namespace DorvaNor.Update.Information
     {
         public static (SemanticVersion Version, ReleaseVersionInfo VersionInfo)[] GetTargetVersions(this ReleaseNote releaseNote, SemanticVersion[] targetVersions)
         {
-            // A missing note gives null here and false in HasNotificationVersions.
-            if (releaseNote == null)
+            // A missing note, or one without versions, gives null here and false in HasNotificationVersions.
+            if (releaseNote?.Versions == null)
                 return null;
             return releaseNote.Versions
                      .Where(vi => vi.EnableNotification)
