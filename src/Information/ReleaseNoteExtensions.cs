@@ -12,7 +12,7 @@ namespace DorvaNor.Update.Information
                 return null;
             return releaseNote.Versions
                      .Where(vi => vi.EnableNotification)
-                     .Select(vi => SemanticVersion.TryParse(vi.Version, out var rltv) ? new { VersionInfo = vi, Version = rltv } : null)
+                     .Select(vi => SemanticVersion.TryParse(vi.Version, out var version) ? new { VersionInfo = vi, Version = version } : null)
                      .Where(x => x != null && targetVersions.Contains(x.Version))
                      .Select(x => (Version: x.Version, VersionInfo: x.VersionInfo))
                      .ToArray();
