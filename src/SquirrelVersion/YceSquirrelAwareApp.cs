@@ -117,9 +117,9 @@ namespace DorvaNor.Update.SquirrelVersion
         {
             try
             {
-                var linkFolderPath = LinkFilePath(GetCompanyName(), LogFolderLinkName);
-                var linkParentFolderPath = Path.GetDirectoryName(linkFolderPath);
-                File.Delete(linkFolderPath);
+                var linkFilePath = LinkFilePath(GetCompanyName(), LogFolderLinkName);
+                var linkParentFolderPath = Path.GetDirectoryName(linkFilePath);
+                File.Delete(linkFilePath);
                 // The company folder is removed only once it is empty, so other shortcuts in it
                 // are kept.
                 if (linkParentFolderPath != null && !Directory.EnumerateFileSystemEntries(linkParentFolderPath).Any())
