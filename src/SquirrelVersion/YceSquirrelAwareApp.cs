@@ -166,7 +166,6 @@ namespace DorvaNor.Update.SquirrelVersion
                 {
                     if (key == null)
                         return;
-                    Guid _;
                     // An ID that is already valid is kept, so reinstalls and updates do not change
                     // the per-user ID.
                     if (Guid.TryParse((string)key.GetValue(RegistryKeyApplicationId), out _))

@@ -74,8 +74,7 @@ namespace DorvaNor.Update.SquirrelVersion
                 // a check at startup can show a dialog.
                 if (!IsStartingUpdate)
                     return true;
-                var stat = Status;
-                if (stat != YceUpdateStatus.NotRequiredUpdate)
+                if (Status != YceUpdateStatus.NotRequiredUpdate)
                     return false;
                 // At startup the update is quiet only when it is not required and none of the
                 // releases has a note to show.
