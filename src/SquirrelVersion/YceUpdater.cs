@@ -143,7 +143,7 @@ namespace DorvaNor.Update.SquirrelVersion
         {
             // Matched by text in Source and Message, so a change in Squirrel's wording would stop
             // it being recognised.
-            if ((exc.Source?.Contains("Squirrel") ?? false))
+            if (exc.Source?.Contains("Squirrel") ?? false)
             {
                 return exc.Message?.Contains("lock") ?? false;
             }
